@@ -406,7 +406,7 @@ namespace Business
                     Id = Save(connection, tx);
                     if (Id < 1) { throw new Exception("Unable to save User"); }
 
-                    UserAction action = new UserAction(UserAction.ActionType.AccountActivated, Id, package.RequestIP, product.Id);
+                    UserAction action = new UserAction(UserAction.ActionType.AccountCreated, Id, package.RequestIP, product.Id);
 
                     //insert meta 
                     UserMetaData metaData = new UserMetaData(Id);

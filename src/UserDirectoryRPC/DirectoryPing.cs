@@ -1,0 +1,7 @@
+namespace UserDirectoryRPC
+{
+    public class DirectoryPing
+    {
+        public string ProductCode { get; set; }
+    }
+}
