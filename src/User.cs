@@ -240,7 +240,7 @@ namespace Business
                 }
 
 
-                if (origUsernameCompare != null && !origUsernameCompare.Equals(newUsernameCompare))
+                if (newUsernameCompare != null && !newUsernameCompare.Equals(origUsernameCompare))
                 {
                     if (!IsUsernameUnique(package.Username))
                     {
@@ -556,6 +556,7 @@ namespace Business
                 try
                 {
                     string tempPassword = string.IsNullOrWhiteSpace(package.NewPassword) ? Encryption.RandomString(6) : package.NewPassword;
+                    if (string.IsNullOrWhiteSpace(package.NewPassword) && !package.SendEmail) { throw new Exception("No new password and no email to send one"); }
                     Password = Encryption.HashPassword(tempPassword);
 
                     Id = Save(connection, tx);

@@ -153,6 +153,8 @@ namespace UserDirectory.Tests
             Assert.Equal(ErrorType.EMAIL_EMPTY, Update(identifier, "not an email", null).Errors.Single().Key);
             Assert.Equal(ErrorType.EMAIL_NOT_AVAILABLE, Update(identifier, "BOB@example.com", "ann").Errors.Single().Key);
             Assert.Equal(ErrorType.USERNAME_NOT_AVAILABLE, Update(identifier, "ann@example.com", "Bob").Errors.Single().Key);
+            string noUsername = Register("cy@example.com").UserIdentifier;
+            Assert.Equal(ErrorType.USERNAME_NOT_AVAILABLE, Update(noUsername, "cy@example.com", "bob").Errors.Single().Key);
             Assert.Equal(ErrorType.USER_ACCOUNT_NOT_FOUND, Update("none", "ann@example.com", null).Errors.Single().Key);
             Assert.Equal("Lee", User.GetFromIdentifier(identifier).LastName);
         }
