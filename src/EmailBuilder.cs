@@ -10,22 +10,22 @@ namespace Business
     {
         public static void ConstructRegistrationEmail(List<Product> licencedProducts, User user, string password, ConnectionShuttle connection = null, System.Data.IDbTransaction transaction = null)
         {
-            string title = "Your email has been used to create an account on " + string.Join(", ", licencedProducts.Select(x => x.Name)) + ". ";
+            string body = "Your email has been used to create an account on " + string.Join(", ", licencedProducts.Select(x => x.Name)) + ". ";
             if (user.IsActivated)
             {
-                title += "Your login details can be found below. <br /><br />Email: " + WebUtility.HtmlEncode(user.Email) + "<br />Password: " + WebUtility.HtmlEncode(password);
+                body += "Your login details can be found below. <br /><br />Email: " + WebUtility.HtmlEncode(user.Email) + "<br />Password: " + WebUtility.HtmlEncode(password);
                 foreach (Product product in licencedProducts)
                 {
-                    title += "<p><a href='" + product.LoginURL + @"'>Login to " + product.Name + "</a></p>";
+                    body += "<p><a href='" + product.LoginURL + @"'>Login to " + product.Name + "</a></p>";
                 }
             }
             else
             {
-                title += "Confirm your registration by clicking the link below.<br />";
-                title += "<p><a href='" + licencedProducts.FirstOrDefault().ActivationURL + user.LinkToken + @"'>Confirm Account Registration</a></p>";
+                body += "Confirm your registration by clicking the link below.<br />";
+                body += "<p><a href='" + licencedProducts.FirstOrDefault().ActivationURL + user.LinkToken + @"'>Confirm Account Registration</a></p>";
             }
             string subject = licencedProducts.FirstOrDefault().Name + " Account Registration";
-            QueueEmail(user, licencedProducts.FirstOrDefault(), subject, title, connection, transaction);
+            QueueEmail(user, licencedProducts.FirstOrDefault(), subject, body, connection, transaction);
         }
 
         public static void ConstructPasswordResetRequestEmail(Product product, User user, ConnectionShuttle connection = null, System.Data.IDbTransaction transaction = null)
