@@ -12,7 +12,7 @@ using UserDirectoryRPC;
 
 namespace Business
 {
-    [TableMapping("User", null, null)]
+    [TableMapping("User")]
     public class User : CRUDable
     {
         public User() { }
@@ -31,38 +31,38 @@ namespace Business
 
         #region Properties
 
-        [DataMapping("Id", isNullable: false, isForeignKey: false, null, null)]
+        [DataMapping("Id", false)]
         [TableUniqueKey]
         public int Id { get; set; }
 
-        [DataMapping("Username", isNullable: true, isForeignKey: false, null, null)]
+        [DataMapping("Username", true)]
         public string Username { get; set; }
 
-        [DataMapping("Email", isNullable: true, isForeignKey: false, null, null)]
+        [DataMapping("Email", true)]
         public string Email { get; set; }
 
-        [DataMapping("Password", isNullable: true, isForeignKey: false, null, null)]
+        [DataMapping("Password", true)]
         public string Password { get; set; }
 
-        [DataMapping("FirstName", isNullable: true, isForeignKey: false, null, null)]
+        [DataMapping("FirstName", true)]
         public string FirstName { get; set; }
 
-        [DataMapping("LastName", isNullable: true, isForeignKey: false, null, null)]
+        [DataMapping("LastName", true)]
         public string LastName { get; set; }
 
-        [DataMapping("Identifier", isNullable: true, isForeignKey: false, null, null)]
+        [DataMapping("Identifier", true)]
         public string Identifier { get; set; }
 
-        [DataMapping("LinkToken", isNullable: true, isForeignKey: false, null, null)]
+        [DataMapping("LinkToken", true)]
         public string LinkToken { get; set; }
 
-        [DataMapping("Activated", isNullable: true, isForeignKey: false, null, null)]
+        [DataMapping("Activated", true)]
         public char Activated { get; set; }
 
-        [DataMapping("AwaitingPasswordReset", isNullable: true, isForeignKey: false, null, null)]
+        [DataMapping("AwaitingPasswordReset", true)]
         public char AwaitingPasswordReset { get; set; }
 
-        [DataMapping("Archived", isNullable: true, isForeignKey: false, null, null)]
+        [DataMapping("Archived", true)]
         public char Archived { get; set; }
 
         #endregion
