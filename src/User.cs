@@ -801,9 +801,9 @@ namespace Business
         private static List<User> GetUsersFromEmailAndProduct(string email, int productId)
         {
             List<JoinParameters> joinList = new List<JoinParameters>(){
-                new JoinParameters(type:JoinParameters.JoinType.INNER, table1:"User", field1:"Id", table2:"UserMetaData", field2:"UserId"),
-                new JoinParameters(type:JoinParameters.JoinType.INNER, table1:"UserMetaData", field1:"Id", table2:"UserProductCreationLink", field2:"UserMetaDataId"),
-                new JoinParameters(type:JoinParameters.JoinType.INNER, table1:"UserProductCreationLink", field1:"ProductId", table2:"Product", field2:"Id"),
+                new JoinParameters(type:JoinParameters.JoinType.Inner, table1:"User", field1:"Id", table2:"UserMetaData", field2:"UserId"),
+                new JoinParameters(type:JoinParameters.JoinType.Inner, table1:"UserMetaData", field1:"Id", table2:"UserProductCreationLink", field2:"UserMetaDataId"),
+                new JoinParameters(type:JoinParameters.JoinType.Inner, table1:"UserProductCreationLink", field1:"ProductId", table2:"Product", field2:"Id"),
             };
 
             DataParameter[] parameters = {

@@ -27,7 +27,7 @@ namespace isys.Common.Data
     /// </summary>
     public class JoinParameters
     {
-        public enum JoinType { Inner, INNER }
+        public enum JoinType { Inner }
 
         public JoinParameters(string table1, string field1, string table2, string field2, JoinType type)
         {
