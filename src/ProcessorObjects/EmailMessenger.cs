@@ -1,13 +1,7 @@
-using Business;
-using Business.ProcessorObjects;
-using isys.Common.Data;
-using isys.Common.Data.DataAttributes;
 using ISYSLogging;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net.Mail;
-using System.Resources;
 using System.Threading.Tasks;
 
 namespace Business.ProcessorObjects
